@@ -16,7 +16,7 @@ namespace lannotix.client.windows.Models
     /// </summary>
     public static class ImpactTypeExtensions
     {
-        public static ImpactType FromFocusImpact(Rtra.FocusImpact impact)
+        public static ImpactType FromFocusImpact(this Rtra.FocusImpact impact)
         {
             // Any FocusImpact value not listed, including values added later, maps to Unknown
             // instead of throwing.

@@ -351,7 +351,7 @@ namespace lannotix.client.windows.Services
                 return;
             }
 
-            EmitState(FocusImpactState.CreateError(message, allowRetry: true));
+            EmitState(FocusImpactState.CreateError(message, canRetry: true));
         }
 
         private void BuildAndEmitState(TimeRange range)

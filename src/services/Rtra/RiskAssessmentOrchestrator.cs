@@ -44,7 +44,7 @@ namespace lannotix.client.windows.Services.Rtra
             var config = ScreenSinkRiskConfigService.GetConfig();
             // Layer 1 uses server-provided state. Layer 2 computation is server-side only.
             var l3Assessment = _l3Engine.ComputeAssessment(records);
-            var l3Metrics = _l3Engine.ComputeDataMetrics(records);
+            var l3Metrics = _l3Engine.ComputeDataMetrics(records, config.FocusEngine.WindowMinutes);
 
             // Fetch L2 (with cache + rate limiting)
             Layer2Assessment? l2Result = null;
