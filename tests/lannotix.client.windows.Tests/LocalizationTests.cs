@@ -5,14 +5,11 @@ using Xunit;
 
 namespace lannotix.client.windows.Tests
 {
+    [Collection("StandIn")]
     public class LocalizationTests
     {
-        // Files (settings, secure storage) go to a fresh temp folder before anything reads AppDataPaths.
-        static LocalizationTests()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
-            LocalizationService.Initialize();
-        }
+        // The fixture has pointed the per-user files at a temp folder before this runs.
+        static LocalizationTests() => LocalizationService.Initialize();
 
         private static T WithUICulture<T>(string culture, Func<T> action)
         {
