@@ -20,7 +20,7 @@ namespace lannotix.client.windows.Services
         /// Requests go to this single endpoint; the time window, top-app count and client id are
         /// all passed as query parameters built in FetchDataAsync.
         /// </summary>
-        private const string API_URL = "https://functions.example/getAppStatsFunction";
+        private static readonly string API_URL = AppConfig.ServiceUrl("https://functions.example/getAppStatsFunction");
         private const string CLIENT_ID = "lannotix.client.windows";
         /// <summary>
         /// Background fetches for a range are skipped if that range was fetched less than this many

@@ -13,8 +13,8 @@ public sealed class AppUpdateService : IDisposable
 {
     // CDN URL where Velopack releases are hosted.
     // Velopack reads releases.win.json from this path and compares versions.
-    private const string UpdateUrl =
-        "https://assets.example/releases/win";
+    private static readonly string UpdateUrl =
+        AppConfig.ServiceUrl("https://assets.example/releases/win");
 
     // Wait 60s after app launch before the first check — lets app finish loading first.
     private const int InitialDelayMs = 60_000;

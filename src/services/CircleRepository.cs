@@ -25,7 +25,7 @@ namespace lannotix.client.windows.Services
             Timeout = TimeSpan.FromSeconds(15)
         };
 
-        private const string API_BASE = "https://web.example/api/circle";
+        private static readonly string API_BASE = AppConfig.ServiceUrl("https://web.example/api/circle");
         private const int KUDOS_POLL_INTERVAL_MS = 5 * 60 * 1000; // 5 minutes
 
         private string? _userId;

@@ -20,8 +20,8 @@ namespace lannotix.client.windows.Services
     public class CoachAdviceRepository : IDisposable
     {
         // Firestore REST endpoint, read with the user's bearer token.
-        private const string FIRESTORE_BASE =
-            "https://firestore.googleapis.com/v1/projects/your-project-id/databases/(default)/documents";
+        private static readonly string FIRESTORE_BASE =
+            AppConfig.ServiceUrl($"https://firestore.googleapis.com/v1/projects/{AppConfig.GetFirebaseProjectId()}/databases/(default)/documents");
         /// <summary>
         /// Period of the relative-time refresh; each tick re-emits the advice so "12 min ago"
         /// becomes "13 min ago" without a new fetch.

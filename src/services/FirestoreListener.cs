@@ -17,9 +17,9 @@ namespace lannotix.client.windows.Services
     [Obsolete("Use FirestoreListenerV2 which uses native SDK gRPC streaming. Kept as fallback.")]
     public class FirestoreListener : IDisposable
     {
-        private const string FIRESTORE_BASE = "https://firestore.googleapis.com/v1/projects/your-firebase-project-id/databases/(default)/documents";
-        private const string LISTEN_URL = "https://firestore.googleapis.com/v1/projects/your-firebase-project-id/databases/(default)/documents:listen";
-        private const string DATABASE_PATH = "projects/your-firebase-project-id/databases/(default)";
+        private static readonly string FIRESTORE_BASE = AppConfig.ServiceUrl($"https://firestore.googleapis.com/v1/projects/{AppConfig.GetFirebaseProjectId()}/databases/(default)/documents");
+        private static readonly string LISTEN_URL = AppConfig.ServiceUrl($"https://firestore.googleapis.com/v1/projects/{AppConfig.GetFirebaseProjectId()}/databases/(default)/documents:listen");
+        private static readonly string DATABASE_PATH = $"projects/{AppConfig.GetFirebaseProjectId()}/databases/(default)";
         private const int RECONNECT_DELAY_MS = 5000;
         private const int POLL_FALLBACK_MS = 30000;
         /// <summary>
@@ -124,7 +124,7 @@ namespace lannotix.client.windows.Services
             if (string.IsNullOrEmpty(token))
                 throw new InvalidOperationException("No auth token available");
 
-            string fullDocPath = "projects/your-firebase-project-id/databases/(default)/documents/" + _documentPath;
+            string fullDocPath = DATABASE_PATH + "/documents/" + _documentPath;
 
             var body = new JObject
             {

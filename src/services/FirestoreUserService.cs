@@ -53,7 +53,7 @@ namespace lannotix.client.windows.Services
                 var projectId = AppConfig.GetFirebaseProjectId();
                 // The user ID is inserted into the path as given, so it must already be a plain
                 // document ID with no slashes.
-                var url = $"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/users/{userId}";
+                var url = AppConfig.ServiceUrl($"https://firestore.googleapis.com/v1/projects/{projectId}/databases/(default)/documents/users/{userId}");
 
                 Log.Information("Fetching user document from Firestore: {UserId}", userId);
 

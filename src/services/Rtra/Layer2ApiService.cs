@@ -67,7 +67,7 @@ namespace lannotix.client.windows.Services.Rtra
                     return _cachedResponse;
                 }
 
-                var baseUrl = "https://risk-functions.example/getRealTimeRiskAssessmentFunction";
+                var baseUrl = AppConfig.ServiceUrl("https://risk-functions.example/getRealTimeRiskAssessmentFunction");
                 var windowMinutes = 7;
                 // The userId is escaped so characters like & or = cannot add extra query
                 // parameters; the 7-minute window matches the parser's default for
