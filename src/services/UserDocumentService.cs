@@ -48,6 +48,7 @@ namespace lannotix.client.windows.Services
         public event Action<int, int> SocialCountsChanged;
         public event Action<string> DisplayNameChanged;
         public event Action<lannotix.client.windows.Models.FlowRatioData> FlowRatioChanged;
+        public event Action<JToken> GroupChanged;
 
         /// <summary>
         /// Starts a real-time listener on /users/{userId} document.
@@ -138,6 +139,7 @@ namespace lannotix.client.windows.Services
                 var displayName = fields["display_name"]?["stringValue"]?.ToString();
                 // Raised with null when display_name is absent.
                 DisplayNameChanged?.Invoke(displayName);
+                GroupChanged?.Invoke(fields["group"]?["mapValue"]?["fields"]);
             }
             catch (Exception ex)
             {
