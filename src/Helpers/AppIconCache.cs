@@ -17,7 +17,11 @@ namespace lannotix.client.windows.Helpers
     /// </summary>
     public static class AppIconCache
     {
-        private static readonly ConcurrentDictionary<string, BitmapImage> _icons = new(StringComparer.OrdinalIgnoreCase);
+        // The icons live in Icons, so asking HasIcons touches no imaging type (AppStatsRepository also runs in the
+        // tests, where WPF is absent).
+        private static volatile bool _hasIcons;
+
+        public static bool HasIcons => _hasIcons;
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr ExtractIcon(IntPtr hInst, string exeFileName, int iconIndex);
@@ -27,7 +31,7 @@ namespace lannotix.client.windows.Helpers
 
         public static BitmapImage TryGetCached(string source)
         {
-            return !string.IsNullOrEmpty(source) && _icons.TryGetValue(source, out var icon) ? icon : null;
+            return _hasIcons && !string.IsNullOrEmpty(source) ? Icons.Get(source) : null;
         }
 
         public static Task<BitmapImage> GetIconAsync(string source)
@@ -37,9 +41,22 @@ namespace lannotix.client.windows.Helpers
             return Task.Run(() =>
             {
                 var icon = LoadIcon(source);
-                if (icon != null) _icons[source] = icon;
+                if (icon != null) Icons.Set(source, icon);
                 return icon;
             });
+        }
+
+        private static class Icons
+        {
+            private static readonly ConcurrentDictionary<string, BitmapImage> _bySource = new(StringComparer.OrdinalIgnoreCase);
+
+            public static BitmapImage Get(string source) => _bySource.TryGetValue(source, out var icon) ? icon : null;
+
+            public static void Set(string source, BitmapImage icon)
+            {
+                _bySource[source] = icon;
+                _hasIcons = true;
+            }
         }
 
         private static BitmapImage LoadIcon(string source)

@@ -7,7 +7,7 @@ namespace lannotix.client.windows.Models
 {
     /// <summary>
     /// The current streak: the trailing run of one session type in the user document's last_slots
-    /// (an array of SessionType names, oldest first, one per 15-minute slot).
+    /// (an array of maps {slot, session_type: SessionType name}, oldest first, one per 15-minute slot).
     /// </summary>
     public class CurrentStreakData
     {
@@ -58,7 +58,8 @@ namespace lannotix.client.windows.Models
         public static CurrentStreakData FromLastSlots(JToken slots)
         {
             var types = (slots as JArray ?? new JArray())
-                .Select(v => Enum.TryParse(v["stringValue"]?.ToString(), true, out SessionType t) ? t : (SessionType?)null)
+                .Select(v => v["mapValue"]?["fields"]?["session_type"]?["stringValue"]?.ToString())
+                .Select(name => Enum.TryParse(name, true, out SessionType t) ? t : (SessionType?)null)
                 .ToList();
             if (types.Count == 0 || types[^1] == null) return null;
 

@@ -388,13 +388,19 @@ namespace lannotix.client.windows.Services
                     AppName = string.IsNullOrEmpty(item.Description) ? item.Source : item.Description,
                     UsageTimeMs = item.TotalQ,
                     CurrentImpactType = impactType,
-                    HistoricalDistribution = ImpactDistribution.ComputeFrom(item.HourlyData),
-                    IconBitmap = Helpers.AppIconCache.TryGetCached(item.Source)
+                    HistoricalDistribution = ImpactDistribution.ComputeFrom(item.HourlyData)
                 });
             }
+            // Apart, once icons exist: that code loads WPF's imaging assembly, which the tests' runtime lacks.
+            if (Helpers.AppIconCache.HasIcons) AttachCachedIcons(appUsageList);
 
             var state = FocusImpactState.CreateSuccess(appUsageList);
             EmitState(state);
+        }
+
+        private static void AttachCachedIcons(List<AppUsageInfo> apps)
+        {
+            foreach (var app in apps) app.IconBitmap = Helpers.AppIconCache.TryGetCached(app.PackageName);
         }
 
         private void EmitState(FocusImpactState state)

@@ -96,7 +96,7 @@ namespace lannotix.client.windows.Services
                     coachChanged = true;
                     // Advice stamped before this moment is hidden by EmitState, even when the user
                     // switches back to the earlier coach.
-                    _coachChangeTimestamp = DateTime.UtcNow;
+                    if (!string.IsNullOrEmpty(_selectedCoachId)) _coachChangeTimestamp = DateTime.UtcNow;
                     // Cleared so that a failed fetch below leaves no coach, which keeps the
                     // previous coach's details from showing with the new selection.
                     _coach = null;
