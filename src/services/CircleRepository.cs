@@ -117,7 +117,8 @@ namespace lannotix.client.windows.Services
             }
 
             string body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            var json = JObject.Parse(body);
+            // Dates stay strings: parsed to DateTime they would lose their "Z" on the way back to text below.
+            var json = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(body, new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
             var dataArray = json["data"] as JArray;
             if (dataArray == null) return 0;
 

@@ -86,7 +86,7 @@ namespace lannotix.client.windows.Services
             // so both are tried. Null when both are absent.
             string ExtractNum(JToken token)
             {
-                return token?["doubleValue"]?.ToString() ?? token?["integerValue"]?.ToString();
+                return (string)token?["doubleValue"] ?? (string)token?["integerValue"];
             }
 
             // An exception in the first block is only logged, and flow_ratio is still parsed in
@@ -179,8 +179,8 @@ namespace lannotix.client.windows.Services
                         double.Parse(GetNumRaw(pointsPair, "selfeval_bonus"), System.Globalization.CultureInfo.InvariantCulture)
                     );
                     
-                    var valueStr = flowRatioPair["value"]?["doubleValue"]?.ToString() 
-                                   ?? flowRatioPair["value"]?["integerValue"]?.ToString() 
+                    var valueStr = (string)flowRatioPair["value"]?["doubleValue"] 
+                                   ?? (string)flowRatioPair["value"]?["integerValue"] 
                                    ?? "0";
                     // A failed parse leaves parsedValue at 0 and does not throw.
                     double.TryParse(valueStr, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double parsedValue);
@@ -232,8 +232,8 @@ namespace lannotix.client.windows.Services
         /// malformed number.
         /// </summary>
         internal static string GetNumRaw(Newtonsoft.Json.Linq.JToken parent, string key) =>
-            parent?[key]?["doubleValue"]?.ToString() ??
-            parent?[key]?["integerValue"]?.ToString() ?? "0";
+            (string)parent?[key]?["doubleValue"] ??
+            (string)parent?[key]?["integerValue"] ?? "0";
 
         public void Dispose()
         {
