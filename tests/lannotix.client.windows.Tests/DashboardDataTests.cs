@@ -84,7 +84,8 @@ namespace lannotix.client.windows.Tests
             Assert.Equal(("c1", "Work", "Take a walk"), (coach.SelectedCoachId, coach.Mode, coach.LastAdviceFields["text"]["stringValue"].ToString()));
             Assert.Equal((3, 5), social);
             Assert.Equal((62.5, 5.0, 5400000L, 2.5), (flow.Value, flow.Delta, flow.Breakdown.DeepworkMs, flow.Points.SelfevalBonus));
-            Assert.Equal((SessionType.ScreenSink, 2), (CurrentStreakData.FromLastSlots(slots).SessionType, CurrentStreakData.FromLastSlots(slots).SlotCount));
+            var streak = CurrentStreakData.FromLastSlots(slots);
+            Assert.Equal((SessionType.ScreenSink, 2), (streak.SessionType, streak.SlotCount));
             Assert.Equal("Morning focus group", group["en"]["mapValue"]["fields"]["description"]["stringValue"].ToString());
 
             var url = $"{_fixture.Server.BaseUrl}/v1/projects/{StandInFixture.ProjectId}/databases/(default)/documents/users/{uid}?updateMask.fieldPaths=follower_count";
