@@ -48,6 +48,7 @@ namespace lannotix.client.windows.Services
         public event Action<int, int> SocialCountsChanged;
         public event Action<string> DisplayNameChanged;
         public event Action<lannotix.client.windows.Models.FlowRatioData> FlowRatioChanged;
+        public event Action<JToken> GroupChanged;
 
         /// <summary>
         /// Starts a real-time listener on /users/{userId} document.
@@ -85,7 +86,7 @@ namespace lannotix.client.windows.Services
             // so both are tried. Null when both are absent.
             string ExtractNum(JToken token)
             {
-                return token?["doubleValue"]?.ToString() ?? token?["integerValue"]?.ToString();
+                return (string)token?["doubleValue"] ?? (string)token?["integerValue"];
             }
 
             // An exception in the first block is only logged, and flow_ratio is still parsed in
@@ -138,6 +139,7 @@ namespace lannotix.client.windows.Services
                 var displayName = fields["display_name"]?["stringValue"]?.ToString();
                 // Raised with null when display_name is absent.
                 DisplayNameChanged?.Invoke(displayName);
+                GroupChanged?.Invoke(fields["group"]?["mapValue"]?["fields"]);
             }
             catch (Exception ex)
             {
@@ -177,8 +179,8 @@ namespace lannotix.client.windows.Services
                         double.Parse(GetNumRaw(pointsPair, "selfeval_bonus"), System.Globalization.CultureInfo.InvariantCulture)
                     );
                     
-                    var valueStr = flowRatioPair["value"]?["doubleValue"]?.ToString() 
-                                   ?? flowRatioPair["value"]?["integerValue"]?.ToString() 
+                    var valueStr = (string)flowRatioPair["value"]?["doubleValue"] 
+                                   ?? (string)flowRatioPair["value"]?["integerValue"] 
                                    ?? "0";
                     // A failed parse leaves parsedValue at 0 and does not throw.
                     double.TryParse(valueStr, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double parsedValue);
@@ -230,8 +232,8 @@ namespace lannotix.client.windows.Services
         /// malformed number.
         /// </summary>
         internal static string GetNumRaw(Newtonsoft.Json.Linq.JToken parent, string key) =>
-            parent?[key]?["doubleValue"]?.ToString() ??
-            parent?[key]?["integerValue"]?.ToString() ?? "0";
+            (string)parent?[key]?["doubleValue"] ??
+            (string)parent?[key]?["integerValue"] ?? "0";
 
         public void Dispose()
         {
