@@ -131,7 +131,7 @@ namespace lannotix.client.windows
             Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
         }
 
-        private void OnAuthenticationStateChanged(object sender, AuthenticationStateChangedEventArgs e)
+        private void OnAuthenticationStateChanged(object sender, services.AuthenticationStateChangedEventArgs e)
         {
             if (e.State == services.FirebaseAuthService.AuthState.SessionExpired) OnUi(Logout);
         }
