@@ -73,8 +73,10 @@ namespace lannotix.client.windows.Services
                 try
                 {
                     // Both regexes must match; a pair means this source together with this
-                    // subtype, not either one alone.
-                    return SourceRegex!.IsMatch(source) && SubtypeRegex!.IsMatch(subtype);
+                    // subtype, not either one alone. The subtype is tried whole and without its
+                    // last " - ..." segment, where browsers put their own name after the page title.
+                    var cut = subtype.LastIndexOf(" - ", StringComparison.Ordinal);
+                    return SourceRegex!.IsMatch(source) && (SubtypeRegex!.IsMatch(subtype) || (cut > 0 && SubtypeRegex.IsMatch(subtype.Substring(0, cut))));
                 }
                 catch (RegexMatchTimeoutException ex)
                 {

@@ -2,12 +2,14 @@ using System;
 using System.IO;
 using lannotix.client.windows.Models;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Serilog;
 
 namespace lannotix.client.windows.Services
 {
     /// <summary>
-    /// Global settings: the cached copy while it is younger than MaxConfigCacheHours, else the built-in ones.
+    /// Global settings: the cached copy while it is younger than MaxConfigCacheHours, else the built-in ones,
+    /// replaced by the remote ones from config/global when they arrive.
     /// Service addresses go through AppConfig.ServiceUrl.
     /// </summary>
     public static class GlobalConfigService
@@ -34,6 +36,27 @@ namespace lannotix.client.windows.Services
             catch (Exception ex)
             {
                 Log.Warning(ex, "GlobalConfigService: cached settings unreadable, using built-in ones");
+            }
+        }
+
+        /// <summary>
+        /// Takes the settings from config/global (plain JSON, keys as in GlobalSettings: version, features, urls):
+        /// the values it has replace the current ones, the rest stay; the result is cached.
+        /// </summary>
+        public static void UpdateFromRemote(JObject configGlobal)
+        {
+            try
+            {
+                var updated = JsonConvert.DeserializeObject<GlobalSettings>(JsonConvert.SerializeObject(_settings ?? CreateFallbackSettings()));
+                JsonConvert.PopulateObject(configGlobal.ToString(), updated);
+                updated.LastCachedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                _settings = updated;
+                File.WriteAllText(AppDataPaths.GetFile(CACHE_FILE), JsonConvert.SerializeObject(updated));
+                Log.Information("GlobalConfigService: remote settings applied (version {Version})", updated.Version);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "GlobalConfigService: remote settings not applied");
             }
         }
 
