@@ -96,9 +96,9 @@ namespace lannotix.client.windows
 
                 await GlobalConfigListener.StartAsync();
                 await _focusRules.StartAsync();
-                await _userDocument.InitializeAsync(_userId);
                 await _circle.InitializeAsync(_userId);
                 await _appStats.InitializeAsync(_userId, _focusRules);
+                await _userDocument.InitializeAsync(_userId);
                 await _layer3.InitializeAsync(_userId);
                 _tracker.Start();
                 Log.Information("MainWindow: services started for {UserId}", _userId);
