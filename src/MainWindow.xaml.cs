@@ -101,6 +101,7 @@ namespace lannotix.client.windows
                 await _userDocument.InitializeAsync(_userId);
                 await _layer3.InitializeAsync(_userId);
                 _tracker.Start();
+                CustomTokenCache.PreFetchCustomTokenAsync();
                 Log.Information("MainWindow: services started for {UserId}", _userId);
             }
             catch (Exception ex)

@@ -110,7 +110,7 @@ namespace lannotix.client.windows.Tests
         }
 
         [Fact]
-        public async Task RemoteConfigIsAppliedButARiskConfigFailingValidateLeavesThePreviousOne()
+        public async Task RemoteConfigIsAppliedAndCachedButARiskConfigFailingValidateLeavesThePreviousOne()
         {
             FirestoreDbProvider.Initialize(StandInFixture.ProjectId);
             var original = _store.GetDocument("config/global");
@@ -124,6 +124,16 @@ namespace lannotix.client.windows.Tests
                 Assert.Equal(7, GlobalConfigService.GetBatchSize());
                 Assert.EndsWith("/ingestDataFunction", GlobalConfigService.GetIngestDataUrl());
                 Assert.Same(previous, ScreenSinkRiskConfigService.GetConfig());
+
+                // The cached copy is taken at the next start while it is younger than MaxConfigCacheHours (24).
+                GlobalConfigService.Initialize();
+                Assert.Equal(7, GlobalConfigService.GetBatchSize());
+                var cache = AppDataPaths.GetFile("global_config.json");
+                var cached = JObject.Parse(File.ReadAllText(cache));
+                cached["LastCachedAt"] = DateTimeOffset.UtcNow.AddHours(-25).ToUnixTimeMilliseconds();
+                File.WriteAllText(cache, cached.ToString());
+                GlobalConfigService.Initialize();
+                Assert.Equal(50, GlobalConfigService.GetBatchSize());
             }
             finally
             {
