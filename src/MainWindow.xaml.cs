@@ -33,6 +33,7 @@ namespace lannotix.client.windows
         private readonly Layer3StateManager _layer3;
         private FocusWarningOverlay _focusWarning;
         private CoachAdviceDisplayData _lastAdvice;
+        private Newtonsoft.Json.Linq.JToken _lastGroup;
         private bool _stopped;
 
         public MainWindow()
@@ -47,22 +48,41 @@ namespace lannotix.client.windows
 
             _userDocument.CoachFieldsChanged += async fields =>
             {
-                _commitment.SetUserMode(fields.Mode);
-                _appStats.SetUserMode(fields.Mode);
-                await _coachAdvice.OnUserFieldsChangedAsync(fields);
+                try
+                {
+                    _commitment.SetUserMode(fields.Mode);
+                    _appStats.SetUserMode(fields.Mode);
+                    await _coachAdvice.OnUserFieldsChangedAsync(fields);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex, "MainWindow: failed to apply the coach fields");
+                }
             };
             _userDocument.SocialCountsChanged += _circle.OnSocialCountsChanged;
-            _userDocument.GroupChanged += _commitment.OnGroupDataChanged;
+            _userDocument.GroupChanged += group => _commitment.OnGroupDataChanged(_lastGroup = group);
             _userDocument.LastSlotsChanged += slots => OnUi(() => StreakBar.UpdateStreak(CurrentStreakData.FromLastSlots(slots)));
             _userDocument.DisplayNameChanged += _ => OnUi(HamburgerMenu.RefreshUserDisplayName);
-            _coachAdvice.AdviceUpdated += data => OnUi(() => CoachAdviceCard.UpdateFromAdvice(_lastAdvice = data));
-            _coachAdvice.AdviceExpired += () => OnUi(() => CoachAdviceCard.UpdateFromAdvice(_lastAdvice = null));
+            _coachAdvice.AdviceUpdated += data => OnUi(() =>
+            {
+                CoachAdviceCard.Visibility = Visibility.Visible;
+                CoachAdviceCard.UpdateFromAdvice(_lastAdvice = data);
+            });
+            _coachAdvice.AdviceExpired += () => OnUi(() =>
+            {
+                _lastAdvice = null;
+                CoachAdviceCard.Visibility = Visibility.Collapsed;
+            });
             _coachAdvice.TimestampTick += () => OnUi(() =>
             {
                 if (_lastAdvice?.Advice != null) CoachAdviceCard.UpdateTimestamp(_lastAdvice.Advice.TimestampUtc);
             });
-            _commitment.CommitmentUpdated += data => OnUi(() => CommitmentCard.UpdateFromData(data));
-            _commitment.CommitmentCleared += () => OnUi(() => CommitmentCard.UpdateFromData(null));
+            _commitment.CommitmentUpdated += data => OnUi(() =>
+            {
+                CommitmentCard.Visibility = Visibility.Visible;
+                CommitmentCard.UpdateFromData(data);
+            });
+            _commitment.CommitmentCleared += () => OnUi(() => CommitmentCard.Visibility = Visibility.Collapsed);
             _circle.DataUpdated += data => OnUi(() => CircleCard.UpdateFromData(data));
             _appStats.DataUpdated += data => OnUi(() => MostUsedAppsCard.UpdateFromData(data));
             _focusRules.RulesRefreshed += _focusEvaluator.ForceReevaluation;
@@ -72,6 +92,7 @@ namespace lannotix.client.windows
                 StreakBar.UpdateLiveSessionType(assessment.SessionType);
             });
 
+            LocalizationService.LanguageChanged += OnLanguageChanged;
             HamburgerMenu.LogoutRequested += (s, e) => Logout();
             services.FirebaseAuthService.Instance.AuthenticationStateChanged += OnAuthenticationStateChanged;
             SyncStatusCard.ManualSyncRequested += async (s, e) => await SubmitRecordsAsync();
@@ -89,6 +110,7 @@ namespace lannotix.client.windows
         {
             try
             {
+                _tracker.Start();
                 FlowPointsCard.Initialize(_userDocument);
                 FlowPointsCard.SetAppStatsRepository(_appStats);
                 _focusWarning = FocusWarningOverlay.Attach(_focusEvaluator);
@@ -100,7 +122,6 @@ namespace lannotix.client.windows
                 await _appStats.InitializeAsync(_userId, _focusRules);
                 await _userDocument.InitializeAsync(_userId);
                 await _layer3.InitializeAsync(_userId);
-                _tracker.Start();
                 CustomTokenCache.PreFetchCustomTokenAsync();
                 Log.Information("MainWindow: services started for {UserId}", _userId);
             }
@@ -132,6 +153,13 @@ namespace lannotix.client.windows
             Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
         }
 
+        /// <summary>The circle card's texts and the commitment (chosen by language from the group) follow the language.</summary>
+        private void OnLanguageChanged(object sender, LanguageChangedEventArgs e)
+        {
+            OnUi(CircleCard.ApplyLocalization);
+            if (_lastGroup != null) _commitment.OnGroupDataChanged(_lastGroup);
+        }
+
         private void OnAuthenticationStateChanged(object sender, services.AuthenticationStateChangedEventArgs e)
         {
             if (e.State == services.FirebaseAuthService.AuthState.SessionExpired) OnUi(Logout);
@@ -139,6 +167,7 @@ namespace lannotix.client.windows
 
         private void Logout()
         {
+            if (_stopped) return;
             StopServices();
             services.FirebaseAuthService.Instance.SignOut();
             CustomTokenCache.ClearCache();
@@ -154,6 +183,7 @@ namespace lannotix.client.windows
             if (_stopped) return;
             _stopped = true;
             services.FirebaseAuthService.Instance.AuthenticationStateChanged -= OnAuthenticationStateChanged;
+            LocalizationService.LanguageChanged -= OnLanguageChanged;
             submissionTimer.Stop();
             submissionTimer.Dispose();
             _tracker.Dispose();

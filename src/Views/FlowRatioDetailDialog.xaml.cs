@@ -34,9 +34,9 @@ namespace lannotix.client.windows.Views
             double flowRatio = Math.Round(Math.Clamp(data.Value, 0, 100));
             double total = flowRatio + Math.Round(p.ScreenFreeBonus) + Math.Round(p.CheckinBonus) + Math.Round(p.SelfevalBonus);
             AddRow(PointsPanel, LocalizationService.GetUIText("FlowRatio"), $"{flowRatio} /100", Brushes.White);
-            AddRow(PointsPanel, T("Screen-free bonus", "Bono sin pantalla", "Bônus sem tela"), $"{Math.Round(p.ScreenFreeBonus)} /10", Brushes.White);
-            AddRow(PointsPanel, T("Check-in", "Check-in", "Check-in"), $"{Math.Round(p.CheckinBonus)} /5", Brushes.White);
-            AddRow(PointsPanel, T("Self-assessment", "Autoevaluación", "Autoavaliação"), $"{Math.Round(p.SelfevalBonus)} /10", Brushes.White);
+            AddRow(PointsPanel, LocalizationService.GetUIText("ScreenFree"), $"{Math.Round(p.ScreenFreeBonus)} /10", Brushes.White);
+            AddRow(PointsPanel, LocalizationService.GetUIText("CheckIn"), $"{Math.Round(p.CheckinBonus)} /5", Brushes.White);
+            AddRow(PointsPanel, LocalizationService.GetUIText("SelfAssessment"), $"{Math.Round(p.SelfevalBonus)} /10", Brushes.White);
             AddRow(PointsPanel, T("Total", "Total", "Total"), $"{total} /125", Brushes.White);
 
             if (apps == null || apps.Count == 0)

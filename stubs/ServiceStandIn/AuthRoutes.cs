@@ -46,8 +46,7 @@ namespace ServiceStandIn
                 case "/resetPassword": Http.Send(ctx, 200, ResetPassword(store, q)); return true;
                 case "/o/oauth2/v2/auth": GoogleAuthorize(store, ctx); return true;
                 case "/token": Http.Json(ctx, 200, GoogleToken(store, Http.ReadBody(ctx))); return true;
-                case "/oauth2/v2/userinfo": Http.Json(ctx, 200, GoogleUserInfo(store, ctx, false)); return true;
-                case "/v1/userinfo": Http.Json(ctx, 200, GoogleUserInfo(store, ctx, true)); return true;
+                case "/oauth2/v2/userinfo": Http.Json(ctx, 200, GoogleUserInfo(store, ctx)); return true;
                 default: return false;
             }
         }
@@ -177,14 +176,7 @@ namespace ServiceStandIn
             var (account, isNew) = store.SignInWithGoogle(user);
             var answer = Session(store, account, "identitytoolkit#VerifyAssertionResponse");
             answer["providerId"] = "google.com";
-            answer["federatedId"] = "https://accounts.google.com/" + user.Sub;
             answer["emailVerified"] = true;
-            answer["fullName"] = user.Name;
-            answer["firstName"] = user.Name.Split(' ')[0];
-            answer["photoUrl"] = user.Picture;
-            answer["rawUserInfo"] = UserInfo(user, false).ToString(Formatting.None);
-            if (post["id_token"] != null) answer["oauthIdToken"] = post["id_token"];
-            if (post["access_token"] != null) answer["oauthAccessToken"] = post["access_token"];
             if (isNew) answer["isNewUser"] = true;
             return answer;
         }
@@ -248,21 +240,16 @@ namespace ServiceStandIn
             };
         }
 
-        private static JObject GoogleUserInfo(Store store, HttpListenerContext ctx, bool openIdNames)
+        private static JObject GoogleUserInfo(Store store, HttpListenerContext ctx)
         {
             var user = store.GoogleUserForToken(Http.Bearer(ctx)) ?? throw new HttpError(401, Http.Error(401,
                 "Request is missing required authentication credential. Expected OAuth 2 access token, login cookie or other valid authentication credential.", "UNAUTHENTICATED"));
-            return UserInfo(user, openIdNames);
-        }
-
-        private static JObject UserInfo(GoogleUser user, bool openIdNames)
-        {
             var names = user.Name.Split(' ', 2);
             return new JObject
             {
-                [openIdNames ? "sub" : "id"] = user.Sub,
+                ["id"] = user.Sub,
                 ["email"] = user.Email,
-                [openIdNames ? "email_verified" : "verified_email"] = true,
+                ["verified_email"] = true,
                 ["name"] = user.Name,
                 ["given_name"] = names[0],
                 ["family_name"] = names.Length > 1 ? names[1] : "",

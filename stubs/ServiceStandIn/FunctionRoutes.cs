@@ -196,7 +196,11 @@ namespace ServiceStandIn
             /// <summary>"positive", "negative" or "neutral"; null for an ignored app.</summary>
             public string Classify(string source, string subtype)
             {
-                var rule = _rules.FirstOrDefault(r => r.Source.IsMatch(source ?? "") && r.Subtype.IsMatch(subtype ?? ""));
+                // As the app does: the subtype also without its last " - ..." segment (a browser's own name).
+                var title = subtype ?? "";
+                var cut = title.LastIndexOf(" - ", StringComparison.Ordinal);
+                var rule = _rules.FirstOrDefault(r => r.Source.IsMatch(source ?? "")
+                    && (r.Subtype.IsMatch(title) || (cut > 0 && r.Subtype.IsMatch(title.Substring(0, cut)))));
                 return rule.Source == null ? "neutral" : rule.Impact;
             }
         }
