@@ -45,6 +45,12 @@ namespace lannotix.client.windows
             _tracker = new ActivityTracker(_dataManager, _focusEvaluator);
             _layer3 = Layer3StateManager.CreateInstance(
                 new RiskAssessmentOrchestrator(new Layer3LocalEngine(_focusRules), new Layer2ApiService(), _focusRules), _dataManager);
+            var persisted = _layer3.ReadPersistedState();
+            if (persisted != null)
+            {
+                RiskBar.Value = persisted.RiskScore;
+                if (Enum.TryParse<Models.Rtra.SessionType>(persisted.SessionTypeName, out var sessionType)) StreakBar.UpdateLiveSessionType(sessionType);
+            }
 
             _userDocument.CoachFieldsChanged += async fields =>
             {
@@ -162,14 +168,15 @@ namespace lannotix.client.windows
 
         private void OnAuthenticationStateChanged(object sender, services.AuthenticationStateChangedEventArgs e)
         {
-            if (e.State == services.FirebaseAuthService.AuthState.SessionExpired) OnUi(Logout);
+            // TokenProvider has already kept or cleared the stored session by the remember-me choice.
+            if (e.State == services.FirebaseAuthService.AuthState.SessionExpired) OnUi(() => Logout(clearStorage: false));
         }
 
-        private void Logout()
+        private void Logout(bool clearStorage = true)
         {
             if (_stopped) return;
             StopServices();
-            services.FirebaseAuthService.Instance.SignOut();
+            if (clearStorage) services.FirebaseAuthService.Instance.SignOut();
             CustomTokenCache.ClearCache();
             _ = FirestoreDbProvider.Instance?.ResetAsync();
             var login = new LoginView();

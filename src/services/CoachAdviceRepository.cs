@@ -322,8 +322,9 @@ namespace lannotix.client.windows.Services
                 return;
             }
 
-            // Re-emit with updated relative timestamp
-            if (advice != null && advice.IsDisplayable && _coach != null)
+            // Re-emit with updated relative timestamp, under the same rules as EmitState
+            if (advice != null && advice.IsDisplayable && _coach != null && !string.IsNullOrEmpty(_selectedCoachId)
+                && !(_coachChangeTimestamp > DateTime.MinValue && advice.TimestampUtc < _coachChangeTimestamp))
             {
                 var data = new CoachAdviceDisplayData
                 {

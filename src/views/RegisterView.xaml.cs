@@ -94,7 +94,8 @@ namespace lannotix.client.windows.views
 
         private void CloseWindow_Click(object sender, RoutedEventArgs e)
         {
-            this.Close();
+            // The login window is only hidden behind this one, so the ✕ ends the app as the login window's ✕ does.
+            Application.Current.Shutdown();
         }
 
         private async void Register_Click(object sender, RoutedEventArgs e)
