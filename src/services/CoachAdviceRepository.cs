@@ -143,19 +143,7 @@ namespace lannotix.client.windows.Services
             LastAdvice advice;
             lock (_lock) { advice = _lastAdvice; }
 
-            // Requires all three parts: advice still displayable, coach details loaded and a coach
-            // selected.
-            var isDisplayable = advice != null && advice.IsDisplayable
-                                && _coach != null && !string.IsNullOrEmpty(_selectedCoachId);
-
-            // Suppress display if advice is from before the last coach change
-            if (isDisplayable && _coachChangeTimestamp > DateTime.MinValue
-                && advice.TimestampUtc < _coachChangeTimestamp)
-            {
-                isDisplayable = false;
-            }
-
-            if (isDisplayable)
+            if (CanShow(advice))
             {
                 _wasDisplayable = true;
                 var data = new CoachAdviceDisplayData
@@ -171,6 +159,17 @@ namespace lannotix.client.windows.Services
                 _wasDisplayable = false;
                 AdviceExpired?.Invoke();
             }
+        }
+
+        /// <summary>
+        /// Requires all three parts: advice still displayable, coach details loaded and a coach
+        /// selected. Advice from before the last coach change is suppressed.
+        /// </summary>
+        private bool CanShow(LastAdvice advice)
+        {
+            return advice != null && advice.IsDisplayable
+                   && _coach != null && !string.IsNullOrEmpty(_selectedCoachId)
+                   && !(_coachChangeTimestamp > DateTime.MinValue && advice.TimestampUtc < _coachChangeTimestamp);
         }
 
         //  REST Helpers 
@@ -323,8 +322,7 @@ namespace lannotix.client.windows.Services
             }
 
             // Re-emit with updated relative timestamp, under the same rules as EmitState
-            if (advice != null && advice.IsDisplayable && _coach != null && !string.IsNullOrEmpty(_selectedCoachId)
-                && !(_coachChangeTimestamp > DateTime.MinValue && advice.TimestampUtc < _coachChangeTimestamp))
+            if (CanShow(advice))
             {
                 var data = new CoachAdviceDisplayData
                 {
