@@ -121,8 +121,8 @@ namespace lannotix.client.windows.Services
         /// </summary>
         public async Task ChangeTimeRangeAsync(TimeRange range)
         {
-            // This is set before any await so events emitted from here on carry the new range,
-            // even events raised by fetches still running for the old range.
+            // This is set before any await, so from here on events of fetches still running for
+            // the old range are dropped instead of being shown under the new one.
             _currentTimeRange = range;
 
             bool hasCache;
@@ -197,7 +197,7 @@ namespace lannotix.client.windows.Services
 
                 if (showLoading)
                 {
-                    EmitState(FocusImpactState.CreateLoading());
+                    EmitState(FocusImpactState.CreateLoading(), range);
                 }
 
                 int days = range.GetDays();
@@ -227,7 +227,7 @@ namespace lannotix.client.windows.Services
                 Log.Information("AppStats: Fetching data for {Range} ({From} to {To})",
                     range, fromStr, toStr);
 
-                var response = await _httpClient.SendAsync(request).ConfigureAwait(false);
+                using var response = await _httpClient.SendAsync(request).ConfigureAwait(false);
 
                 if (!response.IsSuccessStatusCode)
                 {
@@ -259,7 +259,7 @@ namespace lannotix.client.windows.Services
                         _cachedApiData[range] = new List<AppStatItem>();
                         _lastFetchTime[range] = DateTime.UtcNow;
                     }
-                    EmitState(FocusImpactState.CreateEmpty());
+                    EmitState(FocusImpactState.CreateEmpty(), range);
                     return;
                 }
 
@@ -351,7 +351,7 @@ namespace lannotix.client.windows.Services
                 return;
             }
 
-            EmitState(FocusImpactState.CreateError(message, canRetry: true));
+            EmitState(FocusImpactState.CreateError(message, canRetry: true), range);
         }
 
         private void BuildAndEmitState(TimeRange range)
@@ -363,7 +363,7 @@ namespace lannotix.client.windows.Services
                 {
                     // This event is raised while _lock is held, so subscribers must not call back
                     // into methods that take the same lock from another thread.
-                    EmitState(FocusImpactState.CreateEmpty());
+                    EmitState(FocusImpactState.CreateEmpty(), range);
                     return;
                 }
                 // The list is copied so classification can run outside the lock.
@@ -395,7 +395,7 @@ namespace lannotix.client.windows.Services
             if (Helpers.AppIconCache.HasIcons) AttachCachedIcons(appUsageList);
 
             var state = FocusImpactState.CreateSuccess(appUsageList);
-            EmitState(state);
+            EmitState(state, range);
         }
 
         private static void AttachCachedIcons(List<AppUsageInfo> apps)
@@ -403,8 +403,10 @@ namespace lannotix.client.windows.Services
             foreach (var app in apps) app.IconBitmap = Helpers.AppIconCache.TryGetCached(app.PackageName);
         }
 
-        private void EmitState(FocusImpactState state)
+        private void EmitState(FocusImpactState state, TimeRange range)
         {
+            // A fetch that ends after the user moved to another range is not shown under that range.
+            if (range != _currentTimeRange) return;
             var displayData = new AppStatsDisplayData
             {
                 State = state,

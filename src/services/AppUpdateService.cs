@@ -32,6 +32,8 @@ public sealed class AppUpdateService : IDisposable
     private System.Timers.Timer? _timer;
     private UpdateInfo? _pendingUpdate;
     private bool _disposed;
+    // Re-arming the timer and disposing it take turns, so Dispose cannot pull the timer away midway.
+    private readonly object _timerLock = new();
 
     public static AppUpdateService Instance => _lazy.Value;
 
@@ -113,12 +115,15 @@ public sealed class AppUpdateService : IDisposable
         {
             // Always restart the timer — even if the check failed.
             // First re-arm uses CheckIntervalMs; subsequent iterations also use it.
-            if (_timer != null && !_disposed)
+            lock (_timerLock)
             {
-                // After the first run the interval switches from 60 s to 4 h. Any later call uses
-                // the 4 h interval.
-                _timer.Interval = CheckIntervalMs;
-                _timer.Start();
+                if (_timer != null && !_disposed)
+                {
+                    // After the first run the interval switches from 60 s to 4 h. Any later call uses
+                    // the 4 h interval.
+                    _timer.Interval = CheckIntervalMs;
+                    _timer.Start();
+                }
             }
         }
     }
@@ -265,15 +270,18 @@ public sealed class AppUpdateService : IDisposable
 
     public void Dispose()
     {
-        if (_disposed) return;
-        _disposed = true;
-
-        if (_timer != null)
+        lock (_timerLock)
         {
-            _timer.Stop();
-            _timer.Elapsed -= OnTimerElapsed;
-            _timer.Dispose();
-            _timer = null;
+            if (_disposed) return;
+            _disposed = true;
+
+            if (_timer != null)
+            {
+                _timer.Stop();
+                _timer.Elapsed -= OnTimerElapsed;
+                _timer.Dispose();
+                _timer = null;
+            }
         }
 
         // Dropping the manager makes later manual checks report NotInstalled.

@@ -92,7 +92,8 @@ namespace lannotix.client.windows.Services
 
                 // The locale is resolved at arrival; a later language change shows nothing new
                 // until the next group update.
-                lock (_lock) { _currentData = commitmentData; }
+                // The mode is taken again under the lock, so a mode change made meanwhile is kept.
+                lock (_lock) { commitmentData.UserMode = _userMode; _currentData = commitmentData; }
                 CommitmentUpdated?.Invoke(commitmentData);
             }
             catch (Exception ex)

@@ -22,6 +22,10 @@ namespace lannotix.client.windows.Services
         /// token if one exists; otherwise it starts its own fetch.
         /// </summary>
         private static bool _isRefreshing = false;
+        /// <summary>
+        /// Raised by ClearCache, so a fetch that started before it does not cache its token after it.
+        /// </summary>
+        private static int _cacheGeneration = 0;
         
         // HTTP client for token requests
         private static readonly HttpClient _httpClient = new HttpClient();
@@ -104,8 +108,10 @@ namespace lannotix.client.windows.Services
         /// </summary>
         private static async Task<string> FetchAndCacheCustomTokenAsync()
         {
+            int generation;
             lock (_lock)
             {
+                generation = _cacheGeneration;
                 // With no cached token, the code falls through and sets _isRefreshing again. Two
                 // fetches can then run at the same time, and the last one to finish wins the
                 // cache.
@@ -167,6 +173,8 @@ namespace lannotix.client.windows.Services
                         {
                             lock (_lock)
                             {
+                                // The user logged out while this fetch ran: the token is not theirs to keep.
+                                if (generation != _cacheGeneration) return null;
                                 _cachedCustomToken = customToken;
                                 // Expiry is set locally, 45 minutes from when the response
                                 // arrives, not from any value in the response. For example, a
@@ -209,10 +217,11 @@ namespace lannotix.client.windows.Services
         /// </summary>
         public static void ClearCache()
         {
-            // Clears the token and expiry only. A fetch already in flight can still write a new
-            // token after this runs.
+            // Clears the token and expiry. A fetch already in flight no longer caches its token
+            // after this runs.
             lock (_lock)
             {
+                _cacheGeneration++;
                 _cachedCustomToken = null;
                 _tokenExpirationTime = DateTime.MinValue;
                 Log.Information("Custom token cache cleared");

@@ -168,14 +168,16 @@ namespace lannotix.client.windows.Services
                             return;
                         }
 
-                        string line = await reader.ReadLineAsync();
+                        string line = await reader.ReadLineAsync(ct);
                         if (string.IsNullOrWhiteSpace(line)) continue;
 
                         // Lines accumulate until they parse as a change, because one JSON message
                         // may span several lines. The buffer is cleared only after a successful
-                        // extraction.
+                        // extraction; what follows continues the stream's array after a comma, so
+                        // that comma is read as the array's opening again.
                         buffer.Append(line);
                         string chunk = buffer.ToString().Trim();
+                        if (chunk.StartsWith(",")) chunk = "[" + chunk.Substring(1);
 
                         if (TryExtractDocumentChange(chunk, out JObject updatedFields))
                         {

@@ -155,12 +155,12 @@ namespace lannotix.client.windows.Services
         {
             try
             {
-                // Missing values become "" and not null, so for Spanish and Portuguese an empty
-                // response field yields "" even when English text exists. With a dynamic argument,
-                // a property the runtime type lacks throws RuntimeBinderException, handled below.
+                // Missing values stay null, so for Spanish and Portuguese GetLocalizedText falls
+                // back to the English text. With a dynamic argument, a property the runtime type
+                // lacks throws RuntimeBinderException, handled below.
                 string textEn = response?.DailyScoreTextEn?.ToString() ?? "";
-                string textEs = response?.DailyScoreTextEs?.ToString() ?? "";
-                string textPt = response?.DailyScoreTextPt?.ToString() ?? "";
+                string textEs = response?.DailyScoreTextEs?.ToString();
+                string textPt = response?.DailyScoreTextPt?.ToString();
                 
                 var localizedText = GetLocalizedText(textEn, textEs, textPt);
                 
@@ -171,12 +171,12 @@ namespace lannotix.client.windows.Services
             }
             catch (Exception ex)
             {
-                // The fallback reads the same dynamic member again; if that member was what threw,
-                // this line throws too and the exception reaches the caller. "Score" is used only
-                // when the English text is null.
+                // The fallback reads the English member again; "Score" is used when the English
+                // text is null or that member is what threw.
                 Log.Warning(ex, "Failed to get localized score text, using fallback");
                 // Fallback to English text
-                return response?.DailyScoreTextEn?.ToString() ?? "Score";
+                try { return response?.DailyScoreTextEn?.ToString() ?? "Score"; }
+                catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { return "Score"; }
             }
         }
         

@@ -1,8 +1,9 @@
 // Stands in for the Firestore REST API: GET and PATCH of
-// /v1/projects/{project}/databases/(default)/documents/{path}, typed-value JSON, bearer id token required.
-// Any project id reaches the same documents.
+// /v1/projects/{project}/databases/(default)/documents/{path}, typed-value JSON, bearer id token required, and
+// documents:listen for one document. Any project id reaches the same documents.
 using System.Net;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ServiceStandIn
@@ -10,11 +11,13 @@ namespace ServiceStandIn
     internal static class FirestoreRoutes
     {
         private static readonly Regex DocumentPath = new Regex(@"^/v1/projects/([^/]+)/databases/\(default\)/documents/(.+)$");
+        private static readonly Regex ListenPath = new Regex(@"^/v1/projects/[^/]+/databases/\(default\)/documents:listen$");
 
         public static bool TryHandle(StandInServer server, HttpListenerContext ctx, string path)
         {
             var match = DocumentPath.Match(Uri.UnescapeDataString(path));
-            if (!match.Success) return false;
+            bool listen = ListenPath.IsMatch(Uri.UnescapeDataString(path));
+            if (!match.Success && !listen) return false;
 
             var store = server.Store;
             string docPath = match.Groups[2].Value.Trim('/');
@@ -22,6 +25,11 @@ namespace ServiceStandIn
             if (store.UidForIdToken(Http.Bearer(ctx)) == null)
             {
                 throw new HttpError(401, Http.Error(401, "Request had invalid authentication credentials. Expected OAuth 2 access token, login cookie or other valid authentication credential.", "UNAUTHENTICATED"));
+            }
+            if (listen)
+            {
+                Listen(store, ctx);
+                return true;
             }
             var doc = ctx.Request.HttpMethod switch
             {
@@ -38,6 +46,42 @@ namespace ServiceStandIn
                 ["updateTime"] = Http.IsoTime(doc.UpdateTime)
             });
             return true;
+        }
+
+        /// <summary>
+        /// The listen stream of the body's addTarget.documents target (its first document): a JSON array written an
+        /// element a line, the document at once and again after each change, a NO_CHANGE target change each second
+        /// in between. It ends when the client goes away.
+        /// </summary>
+        private static void Listen(Store store, HttpListenerContext ctx)
+        {
+            var name = (string)Http.ReadBody(ctx).SelectToken("addTarget.documents.documents[0]") ?? "";
+            var docPath = name.Substring(name.IndexOf("/documents/", StringComparison.Ordinal) + "/documents/".Length);
+            ctx.Response.ContentType = "application/json; charset=utf-8";
+            ctx.Response.SendChunked = true;
+            try
+            {
+                using var writer = new StreamWriter(ctx.Response.OutputStream) { AutoFlush = true };
+                writer.Write("[{\"targetChange\":{\"targetChangeType\":\"ADD\",\"targetIds\":[1]}}\n");
+                DateTime? sent = null;
+                for (int tick = 1; ; tick++)
+                {
+                    var doc = store.GetStoredDocument(docPath);
+                    if (doc != null && doc.UpdateTime != sent)
+                    {
+                        sent = doc.UpdateTime;
+                        var document = new JObject { ["name"] = name, ["fields"] = doc.Fields, ["updateTime"] = Http.IsoTime(doc.UpdateTime) };
+                        writer.Write(",{\"documentChange\":" + new JObject { ["document"] = document, ["targetIds"] = new JArray(1) }.ToString(Formatting.None) + "}\n");
+                    }
+                    else if (tick % 10 == 0) writer.Write(",{\"targetChange\":{\"targetChangeType\":\"NO_CHANGE\"}}\n");
+                    Thread.Sleep(100);
+                }
+            }
+            catch (Exception)
+            {
+                // The client went away (or the server stopped): the write failed.
+                ctx.Response.Abort();
+            }
         }
 
         /// <summary>A typed value ({"stringValue":"x"}, {"arrayValue":{"values":[...]}}, ...) as plain JSON.</summary>

@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text;
 using lannotix.client.windows.Models;
@@ -53,6 +55,8 @@ namespace lannotix.client.windows.Tests
         [Fact]
         public async Task UserDocumentRaisesItsFieldsFromTheSdkPathAndAgainAfterAPatch()
         {
+            // Under a comma-decimal culture (it flows to the listener's tasks and ends with this test).
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             var uid = SignIn("doc");
             Store.SetDocument($"users/{uid}", Fields(new JObject
             {
@@ -62,7 +66,7 @@ namespace lannotix.client.windows.Tests
                 ["follower_count"] = 3,
                 ["following_count"] = 5,
                 ["last_slots"] = PlainSlots("DeepWork", "ScreenSink", "ScreenSink"),
-                ["flow_ratio"] = JObject.Parse("{value:62.5,delta:5,breakdown:{deepwork_ms:5400000,screensink_ms:900000},points:{total:80,selfeval_bonus:2.5}}"),
+                ["flow_ratio"] = JObject.Parse("{value:62.5,ratio:0.45,delta:5,breakdown:{deepwork_ms:5400000,screensink_ms:900000},points:{total:80,selfeval_bonus:2.5}}"),
                 ["group"] = JObject.Parse("{en:{avatar:'https://img.example/g.png',description:'Morning focus group'}}")
             }));
             FirestoreDbProvider.Initialize(StandInFixture.ProjectId);
@@ -83,7 +87,7 @@ namespace lannotix.client.windows.Tests
             Assert.True(await changed.WaitAsync(Wait));
             Assert.Equal(("c1", "Work", "Take a walk"), (coach.SelectedCoachId, coach.Mode, coach.LastAdviceFields["text"]["stringValue"].ToString()));
             Assert.Equal((3, 5), social);
-            Assert.Equal((62.5, 5.0, 5400000L, 2.5), (flow.Value, flow.Delta, flow.Breakdown.DeepworkMs, flow.Points.SelfevalBonus));
+            Assert.Equal((62.5, 0.45, 5.0, 5400000L, 2.5), (flow.Value, flow.Ratio, flow.Delta, flow.Breakdown.DeepworkMs, flow.Points.SelfevalBonus));
             var streak = CurrentStreakData.FromLastSlots(slots);
             Assert.Equal((SessionType.ScreenSink, 2), (streak.SessionType, streak.SlotCount));
             Assert.Equal("Morning focus group", group["en"]["mapValue"]["fields"]["description"]["stringValue"].ToString());
@@ -99,6 +103,26 @@ namespace lannotix.client.windows.Tests
 
             Assert.True(await changed.WaitAsync(Wait));
             Assert.Equal((4, 5), social);
+        }
+
+        [Fact]
+        public async Task TheRestFallbackListenerRaisesEveryChangeItsStreamCarries()
+        {
+            var uid = SignIn("stream");
+            Store.SetDocument($"users/{uid}", Fields(new JObject { ["follower_count"] = 1 }));
+#pragma warning disable CS0618 // FirestoreListenerV2's fallback, tested on its own
+            using var listener = new FirestoreListener($"users/{uid}", "Stream");
+#pragma warning restore CS0618
+            var counts = new BlockingCollection<string>();
+            listener.DocumentChanged += f => counts.Add((string)f["follower_count"]["integerValue"]);
+            await listener.StartAsync();
+
+            foreach (var expected in new[] { "1", "2", "3" })
+            {
+                if (expected != "1") Store.SetDocument($"users/{uid}", Fields(new JObject { ["follower_count"] = int.Parse(expected) }));
+                Assert.True(counts.TryTake(out var count, Wait));
+                Assert.Equal(expected, count);
+            }
         }
 
         [Fact]
@@ -210,6 +234,35 @@ namespace lannotix.client.windows.Tests
             Assert.Equal(new[] { ImpactType.Positive, ImpactType.Negative, ImpactType.Neutral }, state.AllApps.Select(a => a.CurrentImpactType));
             Assert.Equal((hour + hour / 2, hour), (state.TotalFocusTimeMs, state.TotalLimitedTimeMs));
             Assert.True(focusNegative.IsAppFocusNegative("chrome.exe", "video"));
+        }
+
+        [Fact]
+        public async Task AppStatsShowsAFetchOnlyUnderItsOwnRangeWhenTheRangeChangesMeanwhile()
+        {
+            var uid = SignIn("ranges");
+            long now = Store.NowMs(), hour = 3600000;
+            Store.AddRecords(uid, new[]
+            {
+                new ActivityRecordData { Source = "old.exe", Subtype = "x", Begin = now - 30 * hour, End = now - 29 * hour },
+                new ActivityRecordData { Source = "new.exe", Subtype = "y", Begin = now - 2 * hour, End = now - hour }
+            });
+            using var repo = new AppStatsRepository();
+            var shown = new List<(TimeRange Range, FocusImpactState State)>();
+            Task change = null;
+            bool changed = false;
+            repo.DataUpdated += d =>
+            {
+                lock (shown) shown.Add((d.CurrentTimeRange, d.State));
+                // The user picks two days while the first one-day fetch is still running.
+                if (!changed) { changed = true; change = repo.ChangeTimeRangeAsync(TimeRange.Last2D); }
+            };
+            await repo.InitializeAsync(uid, null);
+            await change;
+
+            var successes = shown.Where(s => s.State.Type == FocusImpactStateType.Success).ToList();
+            Assert.NotEmpty(successes);
+            Assert.All(successes, s => Assert.Equal(s.Range == TimeRange.Last2D, s.State.AllApps.Any(a => a.PackageName == "old.exe")));
+            Assert.Equal(TimeRange.Last2D, successes.Last().Range);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Globalization;
 using lannotix.client.windows.Models;
 using lannotix.client.windows.Services;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace lannotix.client.windows.Tests
@@ -81,6 +82,23 @@ namespace lannotix.client.windows.Tests
             finally
             {
                 SecureStorage.ClearAll();
+            }
+        }
+
+        [Fact]
+        public void AScoreTextMissingInTheLanguageFallsBackToEnglish()
+        {
+            var original = UserSettingsService.CurrentSettings;
+            var settings = original.Clone();
+            settings.Language = AppLanguage.Spanish;
+            UserSettingsService.UpdateSettings(settings);
+            try
+            {
+                Assert.Equal("Great focus", LocalizationService.GetLocalizedScoreText(JObject.Parse("{DailyScoreTextEn:'Great focus'}")));
+            }
+            finally
+            {
+                UserSettingsService.UpdateSettings(original);
             }
         }
 

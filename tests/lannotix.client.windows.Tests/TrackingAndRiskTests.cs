@@ -98,7 +98,12 @@ namespace lannotix.client.windows.Tests
 
             await manager.InitializeAsync(Uid);
             var state = manager.GetCurrentState();
+            // A record that began well before the window counts only its part inside it.
+            var windowMs = ScreenSinkRiskConfigService.GetConfig().FocusEngine.WindowMinutes * 60000L;
+            var longRecord = new ActivityRecord { Source = "chrome.exe", Subtype = "video", Begin = Now - 3 * windowMs, End = Now };
+            var longAssessment = new Layer3LocalEngine(rules).ComputeAssessment(new List<ActivityRecord> { longRecord });
             rules.Stop();
+            Assert.InRange(longAssessment.NegativeTimeMs, windowMs - 1000, windowMs);
 
             Assert.Equal(Layer3StateType.Ready, state.Type);
             Assert.True(state.Unified.Layer2Available);

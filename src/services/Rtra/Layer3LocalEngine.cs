@@ -26,7 +26,7 @@ public class Layer3LocalEngine
             .OrderBy(r => r.Begin)
             .ToList();
 
-        var (focusLevel, positiveTimeMs, negativeTimeMs, neutralTimeMs, idleTimeMs, classifiedRecords) = ComputeFocusLevel(records, config.FocusEngine);
+        var (focusLevel, positiveTimeMs, negativeTimeMs, neutralTimeMs, idleTimeMs, classifiedRecords) = ComputeFocusLevel(records, config.FocusEngine, windowStart, now);
 
         var totalTime = positiveTimeMs + negativeTimeMs + neutralTimeMs;
         var positiveRatio = totalTime > 0 ? (double)positiveTimeMs / totalTime : 0;
@@ -74,7 +74,7 @@ public class Layer3LocalEngine
         var windowStart = now - (windowMinutes * 60L * 1000L);
         var filtered = records.Where(r => r.End >= windowStart).ToList();
 
-        // Durations are trimmed to the window here, unlike ComputeAssessment. Records starting
+        // Durations are trimmed to the window here, as in ComputeAssessment. Records starting
         // after now are not excluded, so a clipped length can be negative.
         var totalDuration = filtered.Sum(r => Math.Min(r.End, now) - Math.Max(r.Begin, windowStart));
 
@@ -108,13 +108,13 @@ public class Layer3LocalEngine
     // ─── Focus Level (0-1 scale) ────────────────────────────────────────────
 
     private (double FocusLevel, long PositiveTimeMs, long NegativeTimeMs, long NeutralTimeMs, long IdleTimeMs, List<ClassifiedRecord> ClassifiedRecords) ComputeFocusLevel(
-        List<ActivityRecord> records, FocusEngineConfig engine)
+        List<ActivityRecord> records, FocusEngineConfig engine, long windowStart, long now)
     {
         var level = 0.5; // Start neutral
         long posTime = 0, negTime = 0, neutralTime = 0, idleTime = 0;
         var classified = new List<ClassifiedRecord>();
         long prevBegin = 0;
-        var windowMs = engine.WindowMinutes * 60000.0;
+        var windowMs = (double)(now - windowStart);
 
         foreach (var r in records)
         {
@@ -141,9 +141,9 @@ public class Layer3LocalEngine
                 }
             }
 
-            // Durations are full record lengths, not trimmed to the window, so a record that
-            // started before windowStart counts its whole length.
-            var duration = r.End - r.Begin;
+            // Durations are trimmed to the window, so a record that started before windowStart
+            // counts only its part inside it.
+            var duration = Math.Min(r.End, now) - Math.Max(r.Begin, windowStart);
             if (duration <= 0) continue;
 
             if (isIdle) idleTime += duration;
