@@ -119,6 +119,10 @@ namespace lannotix.client.windows
 
             // Backup current authentication state
             var originalUserId = SecureStorage.RetrieveUserId();
+            var originalToken = SecureStorage.RetrieveToken();
+            var originalRefreshToken = SecureStorage.RetrieveRefreshToken();
+            var originalEmail = SecureStorage.RetrieveUserEmail();
+            var originalRememberMe = SecureStorage.GetRememberMe();
 
             try
             {
@@ -144,9 +148,13 @@ namespace lannotix.client.windows
                 // Restore original authentication state
                 if (!string.IsNullOrEmpty(originalUserId))
                 {
-                    // Restores the saved id, or clears storage when there was none; this wipes
-                    // anything else ClearAll removes that was stored before the test.
+                    // Restores the saved id and the rest of the signed-in state ClearAll removed, or
+                    // clears storage when there was no id.
                     SecureStorage.StoreUserId(originalUserId);
+                    SecureStorage.StoreToken(originalToken);
+                    SecureStorage.StoreRefreshToken(originalRefreshToken);
+                    SecureStorage.StoreUserEmail(originalEmail);
+                    SecureStorage.StoreRememberMe(originalRememberMe);
                 }
                 else
                 {
@@ -171,7 +179,7 @@ namespace lannotix.client.windows
                 "SignInWithGoogle", "RegisterWithGoogle", "ForgotPassword", "BackToLogin",
                 "RecoverPassword", "SendRecoveryEmail", "PleaseEnterEmail", "PleaseEnterPassword",
                 "PasswordsDoNotMatch", "InputError", "Success", "RegistrationSuccessful",
-                "PasswordRecoveryEmailSent"
+                "PasswordRecoveryEmailSent", "ClaimYourFocus"
             };
 
             // Each language is applied through a clone, so the saved reference can be restored
@@ -207,8 +215,6 @@ namespace lannotix.client.windows
                         // Verify that ClaimYourFocus is never translated
                         if (key == "ClaimYourFocus" && translatedText != "Claim your Focus")
                         {
-                            // "ClaimYourFocus" is not in criticalKeys, so this branch is never
-                            // reached by the loop as written.
                             throw new Exception($"'Claim your Focus' should never be translated, got: {translatedText}");
                         }
 

@@ -249,13 +249,21 @@ namespace lannotix.client.windows.Controls
             try
             {
                 var avatarImage = await AvatarCache.GetAvatarAsync(coachId);
+                // A later update for another coach owns the avatar now.
+                if (_currentData?.Coach?.Uid != coachId) return;
                 if (avatarImage != null)
                 {
-                    // Placeholder hidden only when an image arrives; a null result leaves the
-                    // initial showing.
+                    // Placeholder hidden only when an image arrives; a null result shows the
+                    // initial instead of the previous coach's image.
                     AvatarBrush.ImageSource = avatarImage;
                     AvatarPlaceholder.Visibility = Visibility.Collapsed;
                     PlaceholderInitial.Visibility = Visibility.Collapsed;
+                }
+                else
+                {
+                    AvatarBrush.ImageSource = null;
+                    AvatarPlaceholder.Visibility = Visibility.Visible;
+                    PlaceholderInitial.Visibility = Visibility.Visible;
                 }
             }
             catch (Exception ex)

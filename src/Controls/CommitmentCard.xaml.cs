@@ -81,10 +81,10 @@ namespace lannotix.client.windows.Controls
             LocalizationService.LanguageChanged -= OnLanguageChanged;
             LocalizationService.LanguageChanged += OnLanguageChanged;
 
-            // The shimmer restarts on every Loaded, even when data was already applied, because
-            // OnUnloaded stopped it; ShimmerRect stays collapsed then, so this only runs an unseen
-            // animation.
-            StartShimmerAnimation();
+            // OnUnloaded stopped the animations: a card that already shows data resumes its glow
+            // pulse, an empty one its shimmer.
+            if (_currentData != null) StartGlowAnimation();
+            else StartShimmerAnimation();
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
@@ -197,6 +197,8 @@ namespace lannotix.client.windows.Controls
                 // After the await, execution resumes on the UI thread captured by the caller,
                 // which the brush and visibility changes below require.
                 var bitmap = await CommitmentAvatarCache.GetAvatarAsync(url);
+                // A later update with another avatar owns the image now.
+                if (url != _currentData?.AvatarUrl) return;
                 // A null bitmap leaves the letter placeholder in place, just like a failure does.
                 if (bitmap != null)
                 {

@@ -42,6 +42,8 @@ namespace lannotix.client.windows.Controls
             // event.
             LocalizationService.LanguageChanged -= OnLanguageChanged;
             LocalizationService.LanguageChanged += OnLanguageChanged;
+            // OnUnloaded stopped the live and critical pulses; redrawing the shown streak starts them again.
+            if (_lastData != null) UpdateStreak(_lastData);
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs e)

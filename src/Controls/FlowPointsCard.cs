@@ -77,12 +77,18 @@ public partial class FlowPointsCard : UserControl
             _userDocService.FlowRatioChanged -= OnFlowRatioChanged;
             _userDocService.FlowRatioChanged += OnFlowRatioChanged;
         }
+
+        if (_appStatsRepo != null)
+        {
+            _appStatsRepo.DataUpdated -= OnAppStatsUpdated;
+            _appStatsRepo.DataUpdated += OnAppStatsUpdated;
+        }
     }
 
     private void FlowPointsCard_Unloaded(object sender, RoutedEventArgs e)
     {
         // Unloaded detaches the static language event and the stats handler. Loaded re-attaches
-        // the language and flow-ratio handlers.
+        // the language, flow-ratio and stats handlers.
         LocalizationService.LanguageChanged -= OnLanguageChanged;
         if (_appStatsRepo != null)
             _appStatsRepo.DataUpdated -= OnAppStatsUpdated;

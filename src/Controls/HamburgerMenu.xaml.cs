@@ -105,11 +105,15 @@ namespace lannotix.client.windows.Controls
             LocalizationService.LanguageChanged -= OnLanguageChanged;
         }
 
+        // Counts the name lookups, so one that a later lookup overtook leaves the label alone.
+        private int _nameLookup;
+
         /// <summary>
         /// Loads and displays the user's display name from Firestore
         /// </summary>
         private async void LoadUserDisplayName()
         {
+            int lookup = ++_nameLookup;
             // This method is async void and nothing awaits it, so this outer catch is the last
             // place its exceptions are handled.
             try
@@ -123,6 +127,7 @@ namespace lannotix.client.windows.Controls
                 try
                 {
                     string displayName = await FirestoreUserService.GetCurrentUserDisplayNameAsync();
+                    if (lookup != _nameLookup) return;
 
                     // A null or empty Firestore name counts as missing and moves on to the email
                     // fallbacks.
@@ -141,6 +146,7 @@ namespace lannotix.client.windows.Controls
                 {
                     Log.Warning(firestoreEx, "Failed to retrieve display name from Firestore, falling back to email-based name");
                 }
+                if (lookup != _nameLookup) return;
 
                 // Fallback 1: Try to get user email from SecureStorage and extract name from email
                 string userEmail = SecureStorage.RetrieveUserEmail();
@@ -176,6 +182,7 @@ namespace lannotix.client.windows.Controls
                     if (!string.IsNullOrEmpty(idToken))
                     {
                         var userInfo = await firebaseAuth.GetUserInfoAsync(idToken);
+                        if (lookup != _nameLookup) return;
 
                         if (userInfo != null && !string.IsNullOrEmpty(userInfo.Email))
                         {
