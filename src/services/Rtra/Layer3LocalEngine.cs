@@ -113,7 +113,7 @@ public class Layer3LocalEngine
         var level = 0.5; // Start neutral
         long posTime = 0, negTime = 0, neutralTime = 0, idleTime = 0;
         var classified = new List<ClassifiedRecord>();
-        long prevBegin = 0;
+        long prevEnd = 0;
         var windowMs = (double)(now - windowStart);
 
         foreach (var r in records)
@@ -127,9 +127,9 @@ public class Layer3LocalEngine
             if (impact == FocusImpact.Ignore) continue;
 
             // Decay for gap between sessions
-            if (prevBegin > 0)
+            if (prevEnd > 0)
             {
-                var gapMs = r.Begin - prevBegin;
+                var gapMs = r.Begin - prevEnd;
                 if (gapMs > 30000)
                 {
                     // Gap decay scales with the gap's share of the window. Example: with a
@@ -169,10 +169,9 @@ public class Layer3LocalEngine
                 case FocusImpact.FocusNegative: negTime += duration; break;
             }
 
-            // prevBegin actually holds the previous record's End, so the gap measured above runs
-            // from the end of one record to the start of the next. Records with zero or negative
-            // duration never update it.
-            prevBegin = r.End;
+            // The gap measured above runs from the end of one record to the start of the next.
+            // Records with zero or negative duration never update prevEnd.
+            prevEnd = r.End;
         }
 
         return (level, posTime, negTime, neutralTime, idleTime, classified);
