@@ -120,7 +120,7 @@ public class Layer3LocalEngine
         {
             // The idle marker is scored as neutral time, so idle periods count toward totalTime
             // and can pull the focus level toward the neutral impact instead of being skipped.
-            bool isIdle = r.Source == "***USER IDLE***";
+            bool isIdle = r.Source == ActivityTracker.IdleSource;
             var impact = isIdle ? FocusImpact.FocusNeutral : _rulesRepo.ClassifyApp(r.Source, r.Subtype);
             classified.Add(new ClassifiedRecord(r, impact));
 

@@ -111,7 +111,7 @@ namespace lannotix.client.windows.Services.Rtra
 
             // ScreenFree suppression while the user is active:
             // if the user is actively using an app, use the best non-ScreenFree session type instead.
-            if (mergedSession == SessionType.ScreenFree && !string.IsNullOrEmpty(currentAppSource) && currentAppSource != "***USER IDLE***")
+            if (mergedSession == SessionType.ScreenFree && !string.IsNullOrEmpty(currentAppSource) && currentAppSource != ActivityTracker.IdleSource)
             {
                 var estSession = estimation?.MostProbableSessionType;
                 var l1Session = l1?.SessionType;
