@@ -335,7 +335,7 @@ public class Layer3LocalEngine
 
     private List<DominantApp> GetDominantApps(List<ClassifiedRecord> classifiedRecords)
     {
-        var apps = classifiedRecords
+        return classifiedRecords
             .Where(cr => cr.Impact != FocusImpact.Ignore)
             .GroupBy(cr => cr.Record.Source)
             .Select(g => new DominantApp
@@ -348,8 +348,6 @@ public class Layer3LocalEngine
             .OrderByDescending(a => a.DurationMs)
             .Take(5)
             .ToList();
-
-        return apps;
     }
 
     private record ClassifiedRecord(ActivityRecord Record, FocusImpact Impact);
