@@ -141,7 +141,7 @@ namespace lannotix.client.windows.Services.Rtra
                 }
             }
 
-            // TruthProbabilities: smooth transitions
+            // SessionTypeProbabilities: smooth transitions
             var mergedProbs = SmoothProbabilities(l3Assessment.SessionTypeProbabilities, config);
 
             // Alerts: union merge (deduplicated)
