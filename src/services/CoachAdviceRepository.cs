@@ -112,8 +112,8 @@ namespace lannotix.client.windows.Services
                 // Fetch coach doc if needed
                 if (!string.IsNullOrEmpty(coachId) && (coachChanged || _coach == null))
                 {
-                    var authService = new TokenProvider();
-                    var token = await authService.GetValidTokenAsync();
+                    var tokenProvider = new TokenProvider();
+                    var token = await tokenProvider.GetValidTokenAsync();
                     if (!string.IsNullOrEmpty(token))
                     {
                         var coachDoc = await FetchFirestoreDocument(
