@@ -123,17 +123,17 @@ namespace lannotix.client.windows.Services
                 LastSlotsChanged?.Invoke(lastSlotsPair);
 
                 // Social counts
-                int fCount = 0, flCount = 0;
+                int followers = 0, following = 0;
                 // Missing or non-numeric counts become 0, so an absent field cannot be told apart
                 // from a real zero.
-                var fVal = fields["follower_count"]?["integerValue"]?.ToString();
-                if (!string.IsNullOrEmpty(fVal) && int.TryParse(fVal, out int parsedF)) fCount = parsedF;
+                var followersText = fields["follower_count"]?["integerValue"]?.ToString();
+                if (!string.IsNullOrEmpty(followersText) && int.TryParse(followersText, out int parsedFollowers)) followers = parsedFollowers;
 
-                var flVal = fields["following_count"]?["integerValue"]?.ToString();
-                if (!string.IsNullOrEmpty(flVal) && int.TryParse(flVal, out int parsedFl)) flCount = parsedFl;
+                var followingText = fields["following_count"]?["integerValue"]?.ToString();
+                if (!string.IsNullOrEmpty(followingText) && int.TryParse(followingText, out int parsedFollowing)) following = parsedFollowing;
 
-                _lastSocialCounts = (fCount, flCount);
-                SocialCountsChanged?.Invoke(fCount, flCount);
+                _lastSocialCounts = (followers, following);
+                SocialCountsChanged?.Invoke(followers, following);
 
                 // Display name
                 var displayName = fields["display_name"]?["stringValue"]?.ToString();
@@ -191,18 +191,18 @@ namespace lannotix.client.windows.Services
                     double.TryParse(ExtractNum(flowRatioPair["ratio"]), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double pRatio);
                     // A field that is present but unparsable gives 0 rather than null, because
                     // only the key's presence is checked.
-                    double? ppRatio = flowRatioPair["ratio"] != null ? (double?)pRatio : null;
+                    double? ratio = flowRatioPair["ratio"] != null ? (double?)pRatio : null;
 
                     double.TryParse(ExtractNum(flowRatioPair["delta"]), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double pDelta);
-                    double? ppDelta = flowRatioPair["delta"] != null ? (double?)pDelta : null;
+                    double? delta = flowRatioPair["delta"] != null ? (double?)pDelta : null;
 
                     double.TryParse(ExtractNum(flowRatioPair["avg_7d"]), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double pAvg7d);
-                    double? ppAvg7d = flowRatioPair["avg_7d"] != null ? (double?)pAvg7d : null;
+                    double? avg7d = flowRatioPair["avg_7d"] != null ? (double?)pAvg7d : null;
 
                     double.TryParse(ExtractNum(flowRatioPair["avg_month"]), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double pAvgMonth);
-                    double? ppAvgMonth = flowRatioPair["avg_month"] != null ? (double?)pAvgMonth : null;
+                    double? avgMonth = flowRatioPair["avg_month"] != null ? (double?)pAvgMonth : null;
 
-                    var flowRatio = new FlowRatioData(parsedValue, ppRatio, ppDelta, ppAvg7d, ppAvgMonth, breakdown, pointsBreakdown);
+                    var flowRatio = new FlowRatioData(parsedValue, ratio, delta, avg7d, avgMonth, breakdown, pointsBreakdown);
                     Log.Information("UserDocumentService: FlowRatio parsed — value={Value}, ratio={Ratio}, delta={Delta}, points.total={Total}, points.screenFree={SF}, points.claim={Claim}, points.introspection={Intro}",
                         flowRatio.Value, flowRatio.Ratio, flowRatio.Delta,
                         flowRatio.Points.Total, flowRatio.Points.ScreenFreeBonus,
