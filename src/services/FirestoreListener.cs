@@ -224,14 +224,14 @@ namespace lannotix.client.windows.Services
                     // Walks backwards so the newest documentChange in the batch wins.
                     for (int i = arr.Count - 1; i >= 0; i--)
                     {
-                        var obj = arr[i]?["documentChange"]?["document"]?["fields"] as JObject;
-                        if (obj != null) { fields = obj; return true; }
+                        var docFields = arr[i]?["documentChange"]?["document"]?["fields"] as JObject;
+                        if (docFields != null) { fields = docFields; return true; }
                     }
                 }
                 else if (parsed is JObject singleObj)
                 {
-                    var obj = singleObj["documentChange"]?["document"]?["fields"] as JObject;
-                    if (obj != null) { fields = obj; return true; }
+                    var docFields = singleObj["documentChange"]?["document"]?["fields"] as JObject;
+                    if (docFields != null) { fields = docFields; return true; }
                 }
 
                 return false;
