@@ -181,10 +181,9 @@ namespace lannotix.client.windows.Services
                 if (long.TryParse(expClaim, out long exp))
                 {
                     var expirationDateTime = DateTimeOffset.FromUnixTimeSeconds(exp);
-                    var nowAtTime = DateTimeOffset.UtcNow;
                     
                     // Refresh if the token is expiring in less than 5 minutes
-                    return expirationDateTime < nowAtTime.AddMinutes(5);
+                    return expirationDateTime < DateTimeOffset.UtcNow.AddMinutes(5);
                 }
                 
                 Log.Warning("Unable to parse 'exp' claim from token. Assuming expired.");
