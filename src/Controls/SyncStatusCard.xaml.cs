@@ -47,8 +47,7 @@ public partial class SyncStatusCard : UserControl
     {
         try
         {
-            // Despite the name this is a TimeSpan; only TotalMinutes is compared below.
-            var minutesSinceSync = DateTime.UtcNow - _lastSyncUtc;
+            var timeSinceSync = DateTime.UtcNow - _lastSyncUtc;
             var relativeTime = Helpers.DateTimeHelper.ToRelativeTimeString(_lastSyncUtc);
 
             // An error takes priority over the delay check, so a failed sync shows red even if the
@@ -61,7 +60,7 @@ public partial class SyncStatusCard : UserControl
                 StatusDescription.Text = $"{_errorMessage} · {relativeTime}";
                 Visibility = Visibility.Visible;
             }
-            else if (minutesSinceSync.TotalMinutes > 15)
+            else if (timeSinceSync.TotalMinutes > 15)
             {
                 StatusIconBrush.Color = (Color)ColorConverter.ConvertFromString("#FF9800");
                 StatusIcon.Kind = PackIconKind.ClockAlertOutline;
