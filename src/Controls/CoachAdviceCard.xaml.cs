@@ -120,10 +120,10 @@ namespace lannotix.client.windows.Controls
             CoachTaglineText.Text = data.Coach.GetLocalizedTagline();
 
             // Placeholder initial (first letter of coach name)
-            var initial = data.Coach.DefaultName;
+            var defaultName = data.Coach.DefaultName;
             // Uses DefaultName, not the localized name, so the initial stays the same across
             // languages.
-            PlaceholderInitial.Text = !string.IsNullOrEmpty(initial) ? initial.Substring(0, 1).ToUpperInvariant() : "?";
+            PlaceholderInitial.Text = !string.IsNullOrEmpty(defaultName) ? defaultName.Substring(0, 1).ToUpperInvariant() : "?";
 
             // Load avatar
             _ = LoadAvatarAsync(data.Coach.Uid);
