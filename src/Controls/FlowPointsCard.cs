@@ -132,7 +132,7 @@ public partial class FlowPointsCard : UserControl
 
         // The flow ratio is clamped to 0–100 before rounding, so 104.6 becomes 100 and -3 becomes
         // 0. The same value is passed to the breakdown rows.
-        var flowRatioPct = System.Math.Round(System.Math.Min(System.Math.Max((double)data.Value, 0), 100));
+        var flowRatioPct = System.Math.Round(System.Math.Min(System.Math.Max(data.Value, 0), 100));
         // Each bonus is rounded on its own, so the ring total equals the sum of the numbers shown
         // in the rows.
         var total = flowRatioPct + System.Math.Round(data.Points.ScreenFreeBonus) +

@@ -232,8 +232,7 @@ namespace lannotix.client.windows.Controls
                 if (version != null)
                 {
                     // Format as Major.Minor.Build (compact)
-                    string versionString = $"v{version.Major}.{version.Minor}.{version.Build}";
-                    VersionText.Text = versionString;
+                    VersionText.Text = $"v{version.Major}.{version.Minor}.{version.Build}";
                 }
                 else
                 {
