@@ -117,14 +117,14 @@ namespace lannotix.client.windows.Models
             if (hourlyData == null || hourlyData.Count == 0)
                 return new ImpactDistribution { PositiveRatio = 0, NegativeRatio = 0, NeutralRatio = 1.0 };
 
-            // These are totals over all hours, not averages; the division below turns them into
-            // ratios, so only their relative size matters.
-            var avgPositive = hourlyData.Sum(h => h.PositiveImpact);
-            var avgNegative = hourlyData.Sum(h => h.NegativeImpact);
-            var avgNeutral = hourlyData.Sum(h => h.NeutralImpact);
+            // Totals over all hours; the division below turns them into ratios, so only their
+            // relative size matters.
+            var totalPositive = hourlyData.Sum(h => h.PositiveImpact);
+            var totalNegative = hourlyData.Sum(h => h.NegativeImpact);
+            var totalNeutral = hourlyData.Sum(h => h.NeutralImpact);
 
             // Example: sums 3, 1 and 0 give total 4, so the ratios are 0.75, 0.25 and 0.
-            var total = avgPositive + avgNegative + avgNeutral;
+            var total = totalPositive + totalNegative + totalNeutral;
             // Only an exact zero total is caught; if positive and negative values cancel out, the
             // divisions below can produce ratios outside 0 to 1.
             if (total == 0)
@@ -132,9 +132,9 @@ namespace lannotix.client.windows.Models
 
             return new ImpactDistribution
             {
-                PositiveRatio = avgPositive / total,
-                NegativeRatio = avgNegative / total,
-                NeutralRatio = avgNeutral / total
+                PositiveRatio = totalPositive / total,
+                NegativeRatio = totalNegative / total,
+                NeutralRatio = totalNeutral / total
             };
         }
     }
