@@ -128,7 +128,7 @@ namespace lannotix.client.windows
                 await _appStats.InitializeAsync(_userId, _focusRules);
                 await _userDocument.InitializeAsync(_userId);
                 await _layer3.InitializeAsync(_userId);
-                CustomTokenCache.PreFetchCustomTokenAsync();
+                CustomTokenCache.PreFetchCustomToken();
                 Log.Information("MainWindow: services started for {UserId}", _userId);
             }
             catch (Exception ex)

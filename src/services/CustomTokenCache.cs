@@ -61,7 +61,7 @@ namespace lannotix.client.windows.Services
         /// <summary>
         /// Pre-fetch custom token in background for faster subsequent access
         /// </summary>
-        public static void PreFetchCustomTokenAsync()
+        public static void PreFetchCustomToken()
         {
             // Fire-and-forget. Exceptions are caught and logged here, so a failed prefetch never
             // reaches an unobserved task.
