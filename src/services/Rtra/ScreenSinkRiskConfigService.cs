@@ -342,7 +342,7 @@ namespace lannotix.client.windows.Services.Rtra
                 // last good config stays in force.
                 if (!newConfig.Validate())
                 {
-                    Log.Warning("ScreenSinkRiskConfigService: Remote config failed validation (spec 10.4), keeping previous config");
+                    Log.Warning("ScreenSinkRiskConfigService: Remote config failed validation, keeping previous config");
                     return;
                 }
 
